@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Drawing;
 using ZGraphPlus;
+using ZedGraph;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 
