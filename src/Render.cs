@@ -2749,11 +2749,11 @@ namespace ELNODOR.VDAS.VdasPlus
                                         // The cursor sample number is the mouse column plus the
                                         // trace's start, counted from the oldest sample when the
                                         // buffer has wrapped.
-                                        cursorX = mouseX + plArray.ValuesBetweenIndices(plArray.StartIndex, bppl.MinIndex);
+                                        cursorX = mouseIndexX + plArray.ValuesBetweenIndices(plArray.StartIndex, bppl.MinIndex);
                                     }
                                     else
                                     {
-                                        cursorX = mouseX + bppl.MinIndex;
+                                        cursorX = mouseIndexX + bppl.MinIndex;
                                     }
                                     cursorLocSet = true;
                                 }
