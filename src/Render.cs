@@ -1069,19 +1069,19 @@ namespace ELNODOR.VDAS.VdasPlus
         {
             RenderResult didUpdate = RenderResult.NotUpdated;
 
-            if (displayMode == DisplayMode.Phosphor || displayMode == DisplayMode.Scope)
+            // Any exception from a frame is swallowed and the frame counts as NotUpdated. The
+            // loop then simply tries again on the next pass. This includes the explicit range
+            // exceptions thrown while collecting post-processor data.
+            try
             {
-                // Any exception from a frame is swallowed and the frame counts as NotUpdated. The
-                // loop then simply tries again on the next pass. This includes the explicit range
-                // exceptions thrown while collecting post-processor data.
-                try
-                {
+                if (displayMode == DisplayMode.Persistence)
+                    RenderGraphImagePersistence(width, height);
+                else
                     didUpdate = RenderGraphImage(width, height);
-                }
-                catch (Exception)
-                {   // Retry rendering if the previous pass got interrupted (ie there was an exception during rendering)
-                    // Exceptions thrown here are typically from uninitialized data that hasn't been cached yet
-                }
+            }
+            catch (Exception)
+            {   // Retry rendering if the previous pass got interrupted (ie there was an exception during rendering)
+                // Exceptions thrown here are typically from uninitialized data that hasn't been cached yet
             }
 
             return didUpdate;
@@ -1321,8 +1321,8 @@ namespace ELNODOR.VDAS.VdasPlus
                 {
                     offscreenPane.CurveList.Remove(curve);
 
-                    // Release TimedPointArray back to stack:
-                    (curve.Points as TimedPointArray).Release();
+                    // Release TimedPointArray back to stack (the persistence cloud is a plain list):
+                    (curve.Points as TimedPointArray)?.Release();
                 }
             }
         }
@@ -1444,7 +1444,7 @@ namespace ELNODOR.VDAS.VdasPlus
             }
 
             // Number of data points acquired since the sampling started
-            int acquiredDataPointsSinceSamplingStart = 0;
+            int acquiredDataPointsSinceSamplingStart = plChA.ValueCount;
             int currentIndex;
 
             if (!acquiringData && lastRenderedIndex > 0)
