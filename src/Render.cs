@@ -123,7 +123,7 @@ namespace ELNODOR.VDAS.VdasPlus
 
         /// <summary>
         /// The time difference between the Left cursor and the right.
-        /// This is NaN when the time cursors are out of the picturebox
+        /// This is float.MaxValue until both time cursors have been dragged
         /// </summary>
         private float deltaT = float.MaxValue;
 
@@ -1210,7 +1210,7 @@ namespace ELNODOR.VDAS.VdasPlus
 
         /// <summary>
         /// The time difference between the Left cursor and the right.
-        /// This is NaN when the time cursors are out of the picturebox
+        /// This is float.MaxValue until both time cursors have been dragged
         /// </summary>
         public float DeltaT
         {
@@ -2652,11 +2652,11 @@ namespace ELNODOR.VDAS.VdasPlus
                     {
                         if (!refTrace.Removed)
                         {
-                            // Reference arrays start at column 0, so column n reads element n - 1.
-                            // Column 0 and columns past the data give no value.
-                            if (mouseIndexX > 0 && mouseIndexX <= refTrace.PtArray.Count)
+                            // Reference arrays start at column 0, so column n reads element n.
+                            // Columns past the data give no value.
+                            if (mouseIndexX >= 0 && mouseIndexX < refTrace.PtArray.Count)
                             {
-                                refTrace.CursorY = (float)(refTrace.PtArray[mouseIndexX - 1].Y - refTrace.YOffset);
+                                refTrace.CursorY = (float)(refTrace.PtArray[mouseIndexX].Y - refTrace.YOffset);
                             }
                             else
                             {
@@ -2787,6 +2787,8 @@ namespace ELNODOR.VDAS.VdasPlus
             // Now need to set up trigger and hCursor stuff
             int xval = (int)offscreenPane.XAxis.Scale.ReverseTransform(markerBottomAMouse);
             int hCursorBVal = (int)offscreenPane.XAxis.Scale.ReverseTransform(markerBottomBMouse);
+            // The time from marker A to marker B, unknown until both markers have been dragged
+            deltaT = (markerBottomAMouse == -1 || markerBottomBMouse == -1) ? float.MaxValue : (float)((hCursorBVal - xval) * parameters.Sampling.SampleInterval);
 
             float middle = (float)(offscreenPane.Rect.Height / 2.0f);
             float middleX = (float)(offscreenPane.Rect.Width);

@@ -93,6 +93,24 @@ namespace ELNODOR.VDAS.VdasPlus.Tests {
 		}
 
 		[Fact]
+		public void TimeMarkers_DeltaTIsTheTimeFromMarkerAToMarkerB() {
+			using(BitmapScope scope = Acquired()) {
+				scope.Data.Parameters.Sampling.SampleInterval = 0.002;
+				scope.Renderer.CursorDragged((int)System.Math.Round(scope.Pixel(200, 0, 1).X), 0, ChartAxis.xAxis, true);
+				scope.Frame();
+				Assert.Equal(float.MaxValue, scope.Renderer.DeltaT);
+
+				// A marker's pixel maps to its column within about one column (2 ms).
+				scope.Renderer.CursorDragged((int)System.Math.Round(scope.Pixel(450, 0, 1).X), 0, ChartAxis.xAxis, false);
+				scope.Frame();
+				Assert.InRange(scope.Renderer.DeltaT, 0.495f, 0.505f);
+				scope.Renderer.CursorDragged((int)System.Math.Round(scope.Pixel(100, 0, 1).X), 0, ChartAxis.xAxis, false);
+				scope.Frame();
+				Assert.InRange(scope.Renderer.DeltaT, -0.205f, -0.195f);
+			}
+		}
+
+		[Fact]
 		public void Snapshot_DrawsTheCurrentFrameToAnotherGraphics() {
 			using(BitmapScope scope = Acquired()) {
 				scope.Renderer.GraphScrolled(700);

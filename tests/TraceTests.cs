@@ -7,21 +7,25 @@ namespace ELNODOR.VDAS.VdasPlus.Tests {
 	public class TraceTests {
 		[Fact]
 		public void ReferenceTrace_DrawnOnItsOwnScale_ReadsUnderTheMouse_HiddenOnceRemoved() {
-			CircularArray<double> stored = new CircularArray<double>(1000);
-			for(int n = 0; n < 1000; n++) stored.Add(3 + 2 * Math.Sin(2 * Math.PI * n / 250));
-			ReferenceTraceParams reference = new ReferenceTraceParams(stored) { Color = Color.Magenta, ValuePerVerticalDiv = 2, YOffset = 5 };
-
 			using(BitmapScope scope = new BitmapScope(p => { })) {
-				Feed.Samples(scope.Data, 0, 1000, n => 100, n => 100);
+				Feed.Samples(scope.Data, 0, 1000, n => Feed.Sine(n, 250), n => 100);
 				Feed.WaitFor(() => scope.Data.plChA.ValueCount == 1000);
+				// A stored copy of channel A's values, as the user keeps it.
+				CircularArray<double> stored = new CircularArray<double>(1000);
+				for(int n = 0; n < 1000; n++) stored.Add(scope.Data.plChA[n]);
+				ReferenceTraceParams reference = new ReferenceTraceParams(stored) { Color = Color.Magenta, ValuePerVerticalDiv = 2, YOffset = 2 };
 				lock(scope.Data.Parameters.ReferenceTraces.SyncObj)
 					scope.Data.Parameters.ReferenceTraces.Add(reference);
 
 				scope.Renderer.MouseMoved((int)scope.Pixel(400, 0, 1).X);
 				Bitmap frame = scope.Frame();
-				scope.AssertTrace(frame, i => stored[i] + 5, 999, 2, Color.Magenta);
-				// The reading of column n is the reference's element n - 1.
-				Assert.Equal((float)stored[scope.Renderer.MouseIndexX - 1], reference.CursorY, 4);
+				scope.AssertTrace(frame, i => stored[i] + 2, 999, 2, Color.Magenta);
+				// The copy reads what channel A reads under the mouse, at the first column too.
+				Assert.Equal(scope.Data.Parameters.ChannelA.CursorY, reference.CursorY, 4);
+				scope.Renderer.MouseMoved((int)Math.Round(scope.Pixel(0, 0, 1).X));
+				scope.Frame();
+				Assert.Equal(0, scope.Renderer.MouseIndexX);
+				Assert.Equal((float)stored[0], reference.CursorY, 4);
 
 				reference.Removed = true;
 				Assert.Equal(0, BitmapScope.CountNear(scope.Frame(), Color.Magenta));
