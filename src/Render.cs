@@ -36,7 +36,7 @@ namespace ELNODOR.VDAS.VdasPlus
         private AutoResetEvent graphRenderedOffscreen = new AutoResetEvent(false);
         private bool rendererPause = false;
         private AutoResetEvent renderThreadContinue = new AutoResetEvent(false);
-        private AutoResetEvent renderThreadPaused = new AutoResetEvent(true);
+        private AutoResetEvent renderThreadPaused = new AutoResetEvent(false);
         // Used to abort the renderThread method gracefully:
         private bool graphThreadStopping = false;
         private AutoResetEvent renderWait = new AutoResetEvent(false);
@@ -411,10 +411,14 @@ namespace ELNODOR.VDAS.VdasPlus
             targetGraphicsObj = g;
             // New buffer contexts are created per target. They must be recreated whenever the
             // target Graphics changes, for example when the picture box handle is recreated.
+            // The old ones are freed once the buffers allocated from them have been replaced.
+            BufferedGraphicsContext oldEven = evenLockGfx.bufferedGfxContext, oldOdd = oddLockGfx.bufferedGfxContext;
             evenLockGfx.bufferedGfxContext = new BufferedGraphicsContext();
             oddLockGfx.bufferedGfxContext = new BufferedGraphicsContext();
 
             CreateGraphicsObjects();
+            oldEven?.Dispose();
+            oldOdd?.Dispose();
         }
 
         private void CreateGraphicsObjects()
@@ -454,8 +458,9 @@ namespace ELNODOR.VDAS.VdasPlus
             // Pause handshake with the render thread. First make sure the thread will block on
             // renderThreadContinue. Then raise the pause flag under the same lock the thread reads
             // it with. Wake the thread in case it is waiting on uiGraphUpdated, and wait until it
-            // signals renderThreadPaused. renderThreadPaused starts signalled, so this wait does
-            // not hang when the thread has never run.
+            // signals renderThreadPaused. renderThreadPaused starts unsignalled, so even the first
+            // resize waits for a thread that is mid-frame; the woken thread always reaches the
+            // pause check after its frame.
             renderThreadContinue.Reset();
 
             lock (rendererPauseLockObj)
@@ -1014,7 +1019,7 @@ namespace ELNODOR.VDAS.VdasPlus
                     // lock before waiting on renderThreadPaused.
                     lock (rendererPauseLockObj) { pause = rendererPause; }
                     if (pause)
-                    {   // Initialized as True in case the begin w/o acquiring which would pause indefinintely.
+                    {
                         renderThreadPaused.Set();
                         renderThreadContinue.WaitOne();
                     }
@@ -1632,9 +1637,12 @@ namespace ELNODOR.VDAS.VdasPlus
                 if (disposing)
                 {
                     // A GraphResize waiting for the render thread to pause is released before the
-                    // events are disposed. The target Graphics passed to AssignTargetGraphicsObj
-                    // is disposed here, so this object owns it.
+                    // events are disposed, and later channel changes no longer reach them. The
+                    // target Graphics passed to AssignTargetGraphicsObj is disposed here, so this
+                    // object owns it.
                     renderThreadPaused.Set();
+                    parameters.ChannelA.PropertyChanged -= Channel_PropertyChanged;
+                    parameters.ChannelB.PropertyChanged -= Channel_PropertyChanged;
                     if (targetGraphicsObj != null)
                     {
                         targetGraphicsObj.Dispose();
@@ -2489,7 +2497,7 @@ namespace ELNODOR.VDAS.VdasPlus
                 lastVerticalCursorPosA = verticalCursorPosA;
             }
 
-            if (verticalCursorPosA != lastVerticalCursorPosA)
+            if (verticalCursorPosB != lastVerticalCursorPosB)
             {
                 mustRedraw = true;
                 lastVerticalCursorPosB = verticalCursorPosB;
@@ -2633,9 +2641,9 @@ namespace ELNODOR.VDAS.VdasPlus
                     AddCurve(pts, pp.Color, pp.UniqueStr, pp);
 
                     // The cursor reading is taken relative to the trace's first X. A trace that
-                    // starts to the right of the mouse reports no value.
+                    // starts to the right of the mouse or ends to its left reports no value.
                     int cursorOffset = mouseIndexX - (int)pts[0].X;
-                    if (cursorOffset >= 0)
+                    if (cursorOffset >= 0 && cursorOffset < pts.Count)
                     {
                         pp.CursorY = (float)(pts[cursorOffset].Y - pp.YOffset);
                     }

@@ -184,6 +184,7 @@ namespace ELNODOR.VDAS.VdasPlus
 				dataRxTimeoutTimer = new System.Timers.Timer(100);
 				dataRxTimeoutTimer.AutoReset = true;
 				dataRxTimeoutTimer.Elapsed += new System.Timers.ElapsedEventHandler(dataRxTimeoutTimer_Elapsed);
+				dataRxTimeoutTimer.Enabled = true;
 			}
 			else if ( !dataRxTimeoutTimer.Enabled ) {
 				dataRxTimeoutTimer.Interval = 100;
@@ -256,8 +257,9 @@ namespace ELNODOR.VDAS.VdasPlus
 
 			Resampler resamplerPipeline = null;
 			levelTriggerVal = 0;
-			List<PeakVal> aboveThresholds = null;
-			List<PeakVal> belowThresholds = null;
+			// The mode may change to auto while the thread runs, so the lists always exist.
+			List<PeakVal> aboveThresholds = new List<PeakVal>();
+			List<PeakVal> belowThresholds = new List<PeakVal>();
 			//This list will be used to bracket peak areas when we are in auto mode
 
 			if ( parameters.Mode == VdasPlusParams.ScopeMode.Auto ) {
@@ -888,6 +890,7 @@ namespace ELNODOR.VDAS.VdasPlus
 			// Managed resources are released only on the first explicit Dispose.
 			if ( !disposed )
 				if ( disposing ) {
+					StopThreads();
 					if ( renderer != null )
 						renderer.Dispose();
 

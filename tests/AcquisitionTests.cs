@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -118,6 +120,17 @@ namespace ELNODOR.VDAS.VdasPlus.Tests {
 		}
 
 		[Fact]
+		public void Trigger_ModeChangedToAutoWhileRunning_KeepsAcquiring() {
+			With(p => p.Trigger.TriggerSrc = Trigger.TriggerSource.LevelA, data => {
+				Feed.Samples(data, 0, 1000, n => Feed.Sine(n, 200), n => 0);
+				Feed.WaitFor(() => data.plChA.ValueCount == 1000);
+				data.Parameters.Mode = VdasPlusParams.ScopeMode.Auto;
+				Feed.Samples(data, 1000, 2000, n => Feed.Sine(n, 200), n => 0);
+				Feed.WaitFor(() => data.plChA.ValueCount == 3000);
+			});
+		}
+
+		[Fact]
 		public void Trigger_DigitalFlagMarksItsSample() {
 			With(p => p.Trigger.TriggerSrc = Trigger.TriggerSource.DigitalTrigger, data => {
 				Feed.Samples(data, 0, 1000, n => n == 250 || n == 750 ? 0x8000 | 1000 : 2000, n => 0);
@@ -138,6 +151,21 @@ namespace ELNODOR.VDAS.VdasPlus.Tests {
 				ReadA(data, out int[] sync);
 				Assert.Equal(new[] { 999, 1999, 2999 }, sync);
 			});
+		}
+
+		[Fact]
+		public void Dispose_StopsBothThreads_LaterChannelChangesAreIgnored() {
+			using(Form form = new Form()) {
+				VdasPlusData data = new VdasPlusData(form);
+				Feed.Samples(data, 0, 100, n => 2000, n => 2000);
+				Feed.WaitFor(() => data.plChA.ValueCount == 100);
+				data.Dispose();
+				foreach(string name in new[] { "resampleThread", "graphRenderThread" }) {
+					Thread thread = (Thread)typeof(VdasPlusData).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(data);
+					Assert.True(thread.Join(5000), name + " still runs");
+				}
+				data.Parameters.ChannelA.YOffset = 1;
+			}
 		}
 
 		[Fact]

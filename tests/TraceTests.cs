@@ -59,6 +59,17 @@ namespace ELNODOR.VDAS.VdasPlus.Tests {
 				Bitmap frame = scope.Frame();
 				int x = scope.Renderer.ScrollPoint;
 				scope.AssertTrace(frame, i => smooth.OutputArray[x + i], Math.Min(1000, 2980 - x), 1, Color.Lime);
+				// The newest sweep is partial; past the end of its traces they read nothing.
+				Assert.True(2980 - x < 990, "sweep from " + x + " fills the screen");
+				scope.Renderer.MouseMoved((int)scope.Pixel(10, 0, 1).X);
+				scope.Frame();
+				Assert.Equal((float)smooth.OutputArray[x + scope.Renderer.MouseIndexX], smooth.CursorY, 4);
+				scope.Renderer.MouseMoved((int)scope.Pixel(995, 0, 1).X);
+				scope.Frame();
+				Assert.Equal(float.MaxValue, smooth.CursorY);
+				Assert.Equal(float.MaxValue, slope.CursorY);
+				// The mouse leaves, so no cursor line covers the traces checked below.
+				scope.Renderer.MouseMoved(-1);
 
 				scope.Data.AcquiringData = false;
 				scope.Renderer.GraphScrolled(200);
