@@ -16,8 +16,8 @@ namespace ELNODOR.VDAS.VdasPlus
 														//That is, the maximum sample rate
 														//Times the maximum duration of data that the screen shows at one time
 
-		bool usingVDASPlus = new bool();
-		bool threadsRunning = new bool();
+		bool usingVDASPlus;
+		bool threadsRunning;
 
 		VdasPlusParams parameters;
 
@@ -31,19 +31,19 @@ namespace ELNODOR.VDAS.VdasPlus
 		//Resample
 		Thread resampleThread;
 		AutoResetEvent rawDataUpdatedEvent = new AutoResetEvent(false);
-		bool stopResampleThread = new bool();
+		bool stopResampleThread;
 		Form formCtrl;
 		Render renderer;
 		bool levelTriggerRising = true;
 		bool levelTriggerLastValLess = true;
 		VdasChannel levelTriggerChannel;
-		double levelTriggerVal = new double();
-		int levelTriggerLastIndex = new int();
+		double levelTriggerVal;
+		int levelTriggerLastIndex;
 		TQQueue<int> triggerIndexQueue;
 
 		System.Timers.Timer dataRxTimeoutTimer;
 
-		int dataRxTimeoutCount = new int();
+		int dataRxTimeoutCount;
 
 		public bool UsingVDASPlus {
 			get { return usingVDASPlus; }
@@ -465,7 +465,6 @@ namespace ELNODOR.VDAS.VdasPlus
 							double val;
 							bool singleShotWasEmpty;
 							int actualTriggerIndex;
-							object destQ;
 							if ( reportContainsChA && i > 0 ) {
 								for ( m = 0; m < processAmount; m++ ) {
 									rawVal = rawDataChA.Remove();	//dequeue data from the buffer
@@ -480,7 +479,7 @@ namespace ELNODOR.VDAS.VdasPlus
 											// older queued triggers so the view starts from this
 											// one; later triggers in the same capture only append.
 											if ( !noData_ignoreTrigger ) {
-												lock ( (destQ = triggerIndexQueue) ) {
+												lock ( triggerIndexQueue ) {
 													triggerIndexQueue.Clear();
 												}
 												singleShotWasEmpty = true;
@@ -508,7 +507,7 @@ namespace ELNODOR.VDAS.VdasPlus
 										// array's index range.
 										actualTriggerIndex = plChA.GetActualIndex(actualTriggerIndex);
 
-										lock ( (destQ = triggerIndexQueue) ) {
+										lock ( triggerIndexQueue ) {
 											triggerIndexQueue.Enqueue(actualTriggerIndex);
 										}
 										lastEventIndex = actualTriggerIndex;
@@ -544,7 +543,7 @@ namespace ELNODOR.VDAS.VdasPlus
 										if ( parameters.Mode == VdasPlusParams.ScopeMode.SingleShot ||
 											(parameters.Mode == VdasPlusParams.ScopeMode.Auto && !noData_ignoreTrigger) ) {
 											if ( !noData_ignoreTrigger ) {
-												lock ( (destQ = triggerIndexQueue) ) {
+												lock ( triggerIndexQueue ) {
 													triggerIndexQueue.Clear();
 												}
 												singleShotWasEmpty = true;
@@ -564,7 +563,7 @@ namespace ELNODOR.VDAS.VdasPlus
 										}
 										actualTriggerIndex = plChB.GetActualIndex(actualTriggerIndex);
 
-										lock ( (destQ = triggerIndexQueue) ) {
+										lock ( triggerIndexQueue ) {
 											triggerIndexQueue.Enqueue(actualTriggerIndex);
 										}
 										lastEventIndex = actualTriggerIndex;
@@ -624,18 +623,18 @@ namespace ELNODOR.VDAS.VdasPlus
 								if ( (parameters.Mode == VdasPlusParams.ScopeMode.Auto ||
 									parameters.Mode == VdasPlusParams.ScopeMode.SingleShot)
 									&& !noData_ignoreTrigger ) {
-									lock ( (destQ = triggerIndexQueue) ) {
+									lock ( triggerIndexQueue ) {
 										if ( lastEventIndex != -1 ) {
 											while ( plChA.ValuesSinceIndex(lastEventIndex) >= parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples ) {
 												j = plChA.AdjustIndex(lastEventIndex, parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples);
-												lock ( (destQ = triggerIndexQueue) ) {
+												lock ( triggerIndexQueue ) {
 													triggerIndexQueue.Enqueue(j);
 												}
 												lastEventIndex = j;
 											}
 										}
 										else {
-											lock ( (destQ = triggerIndexQueue) ) {
+											lock ( triggerIndexQueue ) {
 												triggerIndexQueue.Enqueue(0);
 											}
 											lastEventIndex = 0;
@@ -710,7 +709,7 @@ namespace ELNODOR.VDAS.VdasPlus
 													// queued every screen width so the view still moves.
 													if ( renderer.SingleShotTriggerIndex == -1 ) {
 														if ( edgeFound ) {
-															lock ( (destQ = triggerIndexQueue) ) {
+															lock ( triggerIndexQueue ) {
 																triggerIndexQueue.Clear();
 															}
 															renderer.SingleShotTriggerIndex = j;	//we did not conver this opertion with a lock
@@ -719,7 +718,7 @@ namespace ELNODOR.VDAS.VdasPlus
 														else if ( L2.ValuesBetweenIndices(lastEventIndex, j) ==
 															parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples ) {
 															lastEventIndex = L2.GetActualIndex(j);
-															lock ( (destQ = triggerIndexQueue) ) {
+															lock ( triggerIndexQueue ) {
 																triggerIndexQueue.Enqueue(lastEventIndex);
 															}
 														}
@@ -729,7 +728,7 @@ namespace ELNODOR.VDAS.VdasPlus
 											else {
 												if ( edgeFound ) {
 													lastEventIndex = L2.GetActualIndex(j);
-													lock ( (destQ = triggerIndexQueue) ) {
+													lock ( triggerIndexQueue ) {
 														triggerIndexQueue.Enqueue(lastEventIndex);
 													}
 												}
@@ -737,7 +736,7 @@ namespace ELNODOR.VDAS.VdasPlus
 													L2.ValuesBetweenIndices(lastEventIndex, j) ==
 													parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples ) {
 													lastEventIndex = L2.GetActualIndex(j);
-													lock ( (destQ = triggerIndexQueue) ) {
+													lock ( triggerIndexQueue ) {
 														triggerIndexQueue.Enqueue(lastEventIndex);
 													}
 													double foundLevel = 0;
@@ -797,7 +796,7 @@ namespace ELNODOR.VDAS.VdasPlus
 
 										if ( plChA.ValuesBetweenIndices(lastEventIndex, endOfValsIndex) >= windowPPTS ) {
 											lastEventIndex = plChA.GetActualIndex(windowPPTS + lastEventIndex);
-											lock ( (destQ = triggerIndexQueue) ) {
+											lock ( triggerIndexQueue ) {
 												triggerIndexQueue.Enqueue(lastEventIndex);
 											}
 										}
@@ -878,7 +877,7 @@ namespace ELNODOR.VDAS.VdasPlus
 
 
 		#region iDispose
-		bool disposed = new bool();
+		bool disposed;
 		public void Dispose ()
 		{
 			Dispose(true);
