@@ -645,31 +645,31 @@ namespace ELNODOR.VDAS.VdasPlus
 							else {
 								if ( parameters.Trigger.TriggerSrc == Trigger.TriggerSource.LevelA ||
 									parameters.Trigger.TriggerSrc == Trigger.TriggerSource.LevelB ) {
-									CircularArray<double> L2;
+									CircularArray<double> triggerData;
 									if ( levelTriggerChannel == VdasChannel.ChannelA )
-										L2 = plChA;
+										triggerData = plChA;
 									else
-										L2 = plChB;
+										triggerData = plChB;
 
 									// Level triggering scans only values added since the last
 									// scan; levelTriggerLastIndex is advanced by count - 1 at the
 									// end.
-									int count = L2.ValuesSinceIndex(levelTriggerLastIndex);
+									int count = triggerData.ValuesSinceIndex(levelTriggerLastIndex);
 									if ( count != 0 ) {
 										for ( j = levelTriggerLastIndex + 1; j < levelTriggerLastIndex + count; j++ ) {
-											double L2val = L2[j];
+											double triggerDataVal = triggerData[j];
 											bool edgeFound = false;
 											if ( levelTriggerRising ) {
 												// A rising edge is the first value at or above the
 												// level after a value below it; a falling edge is
 												// the first value below the level after one at or
 												// above it.
-												if ( levelTriggerLastValLess && L2val >= levelTriggerVal ) {
+												if ( levelTriggerLastValLess && triggerDataVal >= levelTriggerVal ) {
 													edgeFound = true;
 												}
 											}
 											else {
-												if ( !levelTriggerLastValLess && L2val < levelTriggerVal ) {
+												if ( !levelTriggerLastValLess && triggerDataVal < levelTriggerVal ) {
 													edgeFound = true;
 												}
 											}
@@ -677,9 +677,9 @@ namespace ELNODOR.VDAS.VdasPlus
 											// only the latest 20 of each, to estimate a trigger
 											// level when no edge is found.
 											if ( parameters.Mode == VdasPlusParams.ScopeMode.Auto && j > 1 ) {
-												double currentVal = L2[j];
-												double lastVal = L2[j - 1];
-												double lastLastVal = L2[j - 2];
+												double currentVal = triggerData[j];
+												double lastVal = triggerData[j - 1];
+												double lastLastVal = triggerData[j - 2];
 												if ( currentVal <= lastVal && lastVal > lastLastVal )
 													aboveThresholds.Add(new PeakVal(j - 1, lastVal));
 												if ( currentVal >= lastVal && lastVal < lastLastVal )
@@ -697,7 +697,7 @@ namespace ELNODOR.VDAS.VdasPlus
 													// SingleShotDuration, the capture is reported
 													// complete and rearmed.
 													if ( renderer.SingleShotTriggerIndex != -1 && !recaptureSingleShot ) {
-														int idxBetween = L2.ValuesBetweenIndices(renderer.SingleShotTriggerIndex, j);
+														int idxBetween = triggerData.ValuesBetweenIndices(renderer.SingleShotTriggerIndex, j);
 														if ( parameters.Sampling.SampleInterval * idxBetween >= parameters.SingleShotDuration ) {
 															recaptureSingleShot = true;
 															if ( SingleShotCaptured != null )
@@ -715,9 +715,9 @@ namespace ELNODOR.VDAS.VdasPlus
 															renderer.SingleShotTriggerIndex = j;	//we did not conver this opertion with a lock
 															recaptureSingleShot = false; //because the graphics are not being updated while this
 														} //value is -1: mutual exclusion happens later when we do use an index
-														else if ( L2.ValuesBetweenIndices(lastEventIndex, j) ==
+														else if ( triggerData.ValuesBetweenIndices(lastEventIndex, j) ==
 															parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples ) {
-															lastEventIndex = L2.GetActualIndex(j);
+															lastEventIndex = triggerData.GetActualIndex(j);
 															lock ( triggerIndexQueue ) {
 																triggerIndexQueue.Enqueue(lastEventIndex);
 															}
@@ -727,15 +727,15 @@ namespace ELNODOR.VDAS.VdasPlus
 											}
 											else {
 												if ( edgeFound ) {
-													lastEventIndex = L2.GetActualIndex(j);
+													lastEventIndex = triggerData.GetActualIndex(j);
 													lock ( triggerIndexQueue ) {
 														triggerIndexQueue.Enqueue(lastEventIndex);
 													}
 												}
 												else if ( parameters.Mode == VdasPlusParams.ScopeMode.Auto &&
-													L2.ValuesBetweenIndices(lastEventIndex, j) ==
+													triggerData.ValuesBetweenIndices(lastEventIndex, j) ==
 													parameters.Display.SamplePerScreen - parameters.Display.PreTriggerSamples ) {
-													lastEventIndex = L2.GetActualIndex(j);
+													lastEventIndex = triggerData.GetActualIndex(j);
 													lock ( triggerIndexQueue ) {
 														triggerIndexQueue.Enqueue(lastEventIndex);
 													}
@@ -747,7 +747,7 @@ namespace ELNODOR.VDAS.VdasPlus
 													// screen old and drops it along with everything
 													// older.
 													for ( k = aboveThresholds.Count - 1; k >= 0; k-- ) {
-														if ( L2.ValuesBetweenIndices(aboveThresholds[k].Index, lastEventIndex)
+														if ( triggerData.ValuesBetweenIndices(aboveThresholds[k].Index, lastEventIndex)
 															> parameters.Display.SamplePerScreen ) {
 															aboveThresholds.RemoveRange(0, k + 1);
 															break;
@@ -757,7 +757,7 @@ namespace ELNODOR.VDAS.VdasPlus
 													}
 
 													for ( k = belowThresholds.Count - 1; k >= 0; k-- ) {
-														if ( L2.ValuesBetweenIndices(belowThresholds[k].Index, lastEventIndex)
+														if ( triggerData.ValuesBetweenIndices(belowThresholds[k].Index, lastEventIndex)
 															> parameters.Display.SamplePerScreen ) {
 															belowThresholds.RemoveRange(0, k + 1);
 															break;
@@ -782,9 +782,9 @@ namespace ELNODOR.VDAS.VdasPlus
 													levelTriggerVal = foundLevel;
 												}
 											}
-											levelTriggerLastValLess = L2val < levelTriggerVal;
+											levelTriggerLastValLess = triggerDataVal < levelTriggerVal;
 										}
-										levelTriggerLastIndex = L2.AdjustIndex(levelTriggerLastIndex, count - 1);
+										levelTriggerLastIndex = triggerData.AdjustIndex(levelTriggerLastIndex, count - 1);
 									}
 								} //end if channel a or channel b level trigger
 								else {
