@@ -1431,7 +1431,7 @@ namespace ELNODOR.VDAS.VdasPlus
         /// <param name="height">height in pixels</param>
         private void RenderGraphImagePersistence(int width, int height)
         {
-            int tmp;
+            int bin;
             int i;
             int cloop;
             int jloop;
@@ -1475,14 +1475,14 @@ namespace ELNODOR.VDAS.VdasPlus
                         // Maps a value to one of 128 bins: 64·(v/5)+64, clamped to 0..127. For
                         // example, 0 goes to 64, 2.5 to 96, and -5 to 0; 5 would give 128 and is
                         // clamped to 127.
-                        tmp = (int)(64 * (plChA[jloop] / 5) + 64);
-                        tmp = Math.Min(tmp, 127);
-                        tmp = Math.Max(tmp, 0);
+                        bin = (int)(64 * (plChA[jloop] / 5) + 64);
+                        bin = Math.Min(bin, 127);
+                        bin = Math.Max(bin, 0);
                         // Hit counts are ushort, so a bin wraps to 0 after 65535 hits.
-                        value = (ushort)(xyArray[cloop, tmp] + 1);
+                        value = (ushort)(xyArray[cloop, bin] + 1);
 
                         // Get the new value of the point...
-                        xyArray[cloop++, tmp] = value;
+                        xyArray[cloop++, bin] = value;
 
                         // Store the maximum value of the array, which is used to set the color
                         if (value > maxCount) { maxCount = value; }
@@ -1544,13 +1544,13 @@ namespace ELNODOR.VDAS.VdasPlus
                     cloop = 0;
                     for (jloop = i; jloop < last; jloop++)
                     {   // Sorry this isnt as readable as it could be, but speed is important for this part, so no property calls or function calls
-                        tmp = (int)(64 * (plChA[jloop] / 5) + 64);
-                        tmp = Math.Min(tmp, 127);
-                        tmp = Math.Max(tmp, 0);
-                        value = (ushort)(xyArray[cloop, tmp] + 1);
+                        bin = (int)(64 * (plChA[jloop] / 5) + 64);
+                        bin = Math.Min(bin, 127);
+                        bin = Math.Max(bin, 0);
+                        value = (ushort)(xyArray[cloop, bin] + 1);
 
                         // Get the new value of the point...
-                        xyArray[cloop++, tmp] = value;
+                        xyArray[cloop++, bin] = value;
 
                         // Store the maximum value of the array, which is used to set the color
                         if (value > maxCount) { maxCount = value; }
@@ -1676,7 +1676,7 @@ namespace ELNODOR.VDAS.VdasPlus
             int cloop;
             int scopeMin = -1;
 
-            int tmp;
+            int column;
 
             int samplePerScreen = parameters.Display.SamplePerScreen;                               //Just for readability's sake
             int preTrigger = parameters.Display.PreTriggerSamples;
@@ -1933,13 +1933,13 @@ namespace ELNODOR.VDAS.VdasPlus
                     // ****** Channel A data *******
                     if (parameters.ChannelA.Enabled)
                     {
-                        tmp = markerBottomXPos;
+                        column = markerBottomXPos;
                         pointsA = lineCollection.GetTimedPointArray(samplePerScreen, x, VdasChannel.ChannelA);
                         // The loop is inclusive of last, so it adds last - x + 1 points, starting
                         // at column markerBottomXPos.
                         for (cloop = x; cloop <= last; cloop++)
                         {
-                            pointsA.Add(tmp++, plChA[cloop], yOffsetA);
+                            pointsA.Add(column++, plChA[cloop], yOffsetA);
                         }
                         lastYOffsetA = yOffsetA;
 
@@ -1955,11 +1955,11 @@ namespace ELNODOR.VDAS.VdasPlus
                     // ******* Channel B Data ********
                     if (parameters.ChannelB.Enabled)
                     {
-                        tmp = markerBottomXPos;
+                        column = markerBottomXPos;
                         pointsB = lineCollection.GetTimedPointArray(samplePerScreen, x, VdasChannel.ChannelB);
                         for (cloop = x; cloop <= last; cloop++)
                         {
-                            pointsB.Add(tmp++, plChB[cloop], yOffsetB);
+                            pointsB.Add(column++, plChB[cloop], yOffsetB);
                         }
                         lastYOffsetB = yOffsetB;
 
@@ -2069,11 +2069,11 @@ namespace ELNODOR.VDAS.VdasPlus
                         plChA.ValuesSinceIndex(x) >= last - x &&  // Data for Channel A exists
                         last - x > 0)
                     {
-                        tmp = 0;
+                        column = 0;
                         pointsA = lineCollection.GetTimedPointArray(samplePerScreen, x, VdasChannel.ChannelA);
                         for (cloop = x; cloop <= last; cloop++)
                         {
-                            pointsA.Add(tmp++, plChA[cloop], yOffsetA);
+                            pointsA.Add(column++, plChA[cloop], yOffsetA);
                         }
                         mustRedraw = true;
                         lastYOffsetA = yOffsetA;
@@ -2088,11 +2088,11 @@ namespace ELNODOR.VDAS.VdasPlus
                         plChB.ValuesSinceIndex(x) >= last - x &&
                         last - x > 0)
                     {
-                        tmp = 0;
+                        column = 0;
                         pointsB = lineCollection.GetTimedPointArray(samplePerScreen, x, VdasChannel.ChannelB);
                         for (cloop = x; cloop <= last; cloop++)
                         {
-                            pointsB.Add(tmp++, plChB[cloop], yOffsetB);
+                            pointsB.Add(column++, plChB[cloop], yOffsetB);
                         }
                         mustRedraw = true;
                         lastYOffsetB = yOffsetB;
@@ -2415,17 +2415,15 @@ namespace ELNODOR.VDAS.VdasPlus
                             {   // not a post processor curve or a post processor and therefore require 2 channes active... (...?)
                                 // Update occurs if new entries are added above in this routine and the re-render happens while the render thread is idle
                                 // The point here is to captire fading
-                                double r = fade;
-
                                 Color color = lineItem.OriginalColor;
 
                                 // Linear blend toward the chart background. For example, at
                                 // brightness 0.5 a red component of 255 over a background of 73
                                 // becomes 164.
                                 offscreenPane.CurveList[i].Color = Color.FromArgb(255,
-                                    (int)(r * color.R + (1.0 - r) * offscreenPane.Chart.Fill.Color.R),
-                                    (int)(r * color.G + (1.0 - r) * offscreenPane.Chart.Fill.Color.G),
-                                    (int)(r * color.B + (1.0 - r) * offscreenPane.Chart.Fill.Color.B));
+                                    (int)(fade * color.R + (1.0 - fade) * offscreenPane.Chart.Fill.Color.R),
+                                    (int)(fade * color.G + (1.0 - fade) * offscreenPane.Chart.Fill.Color.G),
+                                    (int)(fade * color.B + (1.0 - fade) * offscreenPane.Chart.Fill.Color.B));
                                 scalingChanged = true;
 
                                 LineItem li = offscreenPane.CurveList[i] as LineItem;
@@ -2564,22 +2562,22 @@ namespace ELNODOR.VDAS.VdasPlus
             }
 
 
-            int tmp11 = mouseX;
-            if (tmp11 != lastMouseX)
+            int currentMouseX = mouseX;
+            if (currentMouseX != lastMouseX)
             {
                 mustRedraw = true;
-                lastMouseX = tmp11;
+                lastMouseX = currentMouseX;
 
                 // Set the line through the line and its location: (Only to Nonpersistance, to avoid altering GraphObj mixed into GraphObjList)
-                PointF sPt = new PointF(tmp11, 0);
-                double tmp111, junk;
+                PointF sPt = new PointF(currentMouseX, 0);
+                double mouseColumn, junk;
 
                 // The mouse pixel is converted to a sample column, and the cursor is hidden
                 // outside [-0.5, samplePerScreen - 0.5). That range is exactly the columns that
                 // round to a valid index.
-                offscreenPane.ReverseTransform(sPt, out tmp111, out junk);
+                offscreenPane.ReverseTransform(sPt, out mouseColumn, out junk);
 
-                if (tmp11 == -1 || double.IsNaN(tmp111) || double.IsNaN(junk) || tmp111 < -0.5 || tmp111 >= samplePerScreen - 1 + 0.5f)
+                if (currentMouseX == -1 || double.IsNaN(mouseColumn) || double.IsNaN(junk) || mouseColumn < -0.5 || mouseColumn >= samplePerScreen - 1 + 0.5f)
                 {
                     mousePosLine.IsVisible = false;
                     RemoveVDASIntersectionLines();
@@ -2594,13 +2592,13 @@ namespace ELNODOR.VDAS.VdasPlus
                 {
                     // Convert.ToInt32 rounds to the nearest column, with halves going to the even
                     // neighbour. So 2.5 maps to 2 and 3.5 to 4.
-                    mouseIndexX = Convert.ToInt32(tmp111);
-                    cursorX = (float)tmp111;
+                    mouseIndexX = Convert.ToInt32(mouseColumn);
+                    cursorX = (float)mouseColumn;
 
                     mousePosLine.Location = new Location(mouseIndexX, offscreenPane.YAxis.Scale.Min, 0,
                                                 offscreenPane.YAxis.Scale.Max - offscreenPane.YAxis.Scale.Min, CoordType.AxisXYScale, AlignH.Center, AlignV.Center);
 
-                    mousePosLine.IsVisible = (tmp111 > -0.5);
+                    mousePosLine.IsVisible = (mouseColumn > -0.5);
 
                     if (mousePosLine.IsVisible == false)
                     {   // Need to clear measurements...
@@ -2701,11 +2699,11 @@ namespace ELNODOR.VDAS.VdasPlus
                 Location loc;
                 bool cursorLocSet = false;
 
-                foreach (LineItem i2 in offscreenPane.CurveList)
+                foreach (LineItem curve in offscreenPane.CurveList)
                 {
-                    if (!i2.IsPersistanceTrace && !i2.IsBestFitTrace)
+                    if (!curve.IsPersistanceTrace && !curve.IsBestFitTrace)
                     {
-                        bppl = (TimedPointArray)i2.Points;
+                        bppl = (TimedPointArray)curve.Points;
 
                         firstXValue = (int)bppl.GetX(0);
 
@@ -2716,13 +2714,13 @@ namespace ELNODOR.VDAS.VdasPlus
                             firstXValue = (int)bppl.GetX(0);
                             yValue = bppl.GetY(mouseIndexX - firstXValue);
 
-                            Axis aY = i2.GetYAxis(offscreenPane);
+                            Axis aY = curve.GetYAxis(offscreenPane);
                             Scale ySc = aY.Scale;
                             // Converts the value to an axis fraction measured from the top. For
                             // example, y = 2.5 on a 0 to 10 scale gives 0.75.
-                            double val2 = 1.0 - (yValue / (ySc.Max - ySc.Min));
+                            double yFraction = 1.0 - (yValue / (ySc.Max - ySc.Min));
 
-                            loc = new Location(0, val2, 1, 0, CoordType.AxisFraction,
+                            loc = new Location(0, yFraction, 1, 0, CoordType.AxisFraction,
                                 AlignH.Center, AlignV.Center);
 
                             if (bppl.Channel == VdasChannel.ChannelA)
@@ -2769,7 +2767,7 @@ namespace ELNODOR.VDAS.VdasPlus
                         }
                     }
                 }
-                lastMouseX = tmp11;
+                lastMouseX = currentMouseX;
             }
             if (cursorX < -.51)//CS :: cursorX goes to -1 if sampling ends
             {
@@ -2793,13 +2791,10 @@ namespace ELNODOR.VDAS.VdasPlus
             #endregion
 
             // Now need to set up trigger and hCursor stuff
-            int xval = (int)offscreenPane.XAxis.Scale.ReverseTransform(markerBottomAMouse);
+            int hCursorAVal = (int)offscreenPane.XAxis.Scale.ReverseTransform(markerBottomAMouse);
             int hCursorBVal = (int)offscreenPane.XAxis.Scale.ReverseTransform(markerBottomBMouse);
             // The time from marker A to marker B, unknown until both markers have been dragged
-            deltaT = (markerBottomAMouse == -1 || markerBottomBMouse == -1) ? float.MaxValue : (float)((hCursorBVal - xval) * parameters.Sampling.SampleInterval);
-
-            float middle = (float)(offscreenPane.Rect.Height / 2.0f);
-            float middleX = (float)(offscreenPane.Rect.Width);
+            deltaT = (markerBottomAMouse == -1 || markerBottomBMouse == -1) ? float.MaxValue : (float)((hCursorBVal - hCursorAVal) * parameters.Sampling.SampleInterval);
 
             #region (6) RENDER IMAGE
             VDASPlusBufferedGraphics gfx = null;
@@ -2827,8 +2822,6 @@ namespace ELNODOR.VDAS.VdasPlus
                 if (mustRedraw || scalingChanged)
                 {   // Update offscreen bitmap usually due to a redraw
                     gfx = gfxToRenderTo.bufferedGfx;
-
-                    var rect = offscreenPane.Chart.Rect;
 
                     // The buffer lock keeps PaintGraphImageToUI from blitting a half-drawn image,
                     // and keeps reallocation from disposing it mid-draw.
@@ -2906,14 +2899,14 @@ namespace ELNODOR.VDAS.VdasPlus
                 {
                     lastUpdatedEven = true;
                     evenDrawCnt++;
-                    lastMouseXEven = tmp11;
+                    lastMouseXEven = currentMouseX;
                     lastRenderMinEven = lastRenderMin;
                 }
                 else
                 {
                     lastUpdatedEven = false;
                     oddDrawCnt++;
-                    lastMouseXOdd = tmp11;
+                    lastMouseXOdd = currentMouseX;
                     lastRenderMinOdd = lastRenderMin;
                 }
 
