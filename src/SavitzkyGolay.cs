@@ -15,24 +15,24 @@ namespace ELNODOR.VDAS.VdasPlus {
 		/// The coefficients and the scale factor are returned through the ref parameters. For
 		/// example, 4 points becomes 5, which gives 2 points on each side of the centre.
 		/// </summary>
-		public SavitzkyGolay(int numberOfPoints, int derivativeOrder, int polynomialOrder, double interval, ref double[] _coefficients, ref double scaleFactor) {
+		public SavitzkyGolay(int numberOfPoints, int derivativeOrder, int polynomialOrder, double interval, ref double[] coefficients, ref double scaleFactor) {
 			// An even number of points is rounded up to the next odd number.
 			numberOfPoints = 1 + 2 * (numberOfPoints / 2);
 			// This is the half-width of the window, used for both the left and right point counts,
 			// so the filter is always symmetric.
-			int i = (numberOfPoints - 1) / 2;
-			_coefficients = new double[numberOfPoints];
+			int halfWidth = (numberOfPoints - 1) / 2;
+			coefficients = new double[numberOfPoints];
 
 			scaleFactor = 1.0;
 			// The scale factor is derivativeOrder! / interval^derivativeOrder. For example, order
 			// 2 with interval 0.5 gives 2 / 0.25 = 8. For order 0 it stays 1.
 			if(derivativeOrder > 0) {
 				double partResult = derivativeOrder;
-				for(int num = derivativeOrder - 1; num >= 1; num--)
-					partResult *= num;
+				for(int factor = derivativeOrder - 1; factor >= 1; factor--)
+					partResult *= factor;
 				scaleFactor = partResult / Math.Pow(interval,derivativeOrder);
 			}
-			GetCoefficients(i, i, derivativeOrder, polynomialOrder, _coefficients);
+			GetCoefficients(halfWidth, halfWidth, derivativeOrder, polynomialOrder, coefficients);
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace ELNODOR.VDAS.VdasPlus {
 			for(int col = 0; col <= polynomialorder; col++) {
 				double sum = VectorSum(xarray);
 				for(int row=0;row<=col;row++) A[col-row,row] = sum;
-				for(int i=0;i<size;i++)  xarray[i] *= ((double)(i - leftpoints));
+				for(int i=0;i<size;i++)  xarray[i] *= i - leftpoints;
 			}
 
 			// xarray continues from the power reached above, filling the remaining anti-diagonals
@@ -91,7 +91,7 @@ namespace ELNODOR.VDAS.VdasPlus {
 			for(int col = polynomialorder-1; col >= 0; col--) {
 				double sum = VectorSum(xarray);
 				for(int row=0; row<=col; row++)  A[polynomialorder-row, polynomialorder - col + row] = sum;
-				for(int i=0;i<size;i++) xarray[i] *= (double)(i-leftpoints);
+				for(int i=0;i<size;i++) xarray[i] *= i-leftpoints;
 			}
 
 			Mapack.LuDecomposition LU = new Mapack.LuDecomposition(A);
@@ -101,18 +101,18 @@ namespace ELNODOR.VDAS.VdasPlus {
 			Evect[derivativeorder,0] = 1.0;
 			Xvect = LU.Solve(Evect);
 
-			// Each coefficient is that weight polynomial evaluated at offset num. Index 0 of
+			// Each coefficient is that weight polynomial evaluated at its offset from the centre. Index 0 of
 			// coefficients corresponds to offset -leftpoints.
-			for(int num = -leftpoints; num <= rightpoints; num++) {
+			for(int offset = -leftpoints; offset <= rightpoints; offset++) {
 				double sum = 0.0;
 				double xval = 1.0;
 				int col = 0;
 				while(col <= polynomialorder) {
 					sum +=  Xvect[col, 0] * xval;
 					col++;
-					xval *= num;
+					xval *= offset;
 				}
-				coefficients[num + leftpoints] = sum;
+				coefficients[offset + leftpoints] = sum;
 			}
 		}
 
