@@ -5,14 +5,14 @@ namespace ELNODOR.VDAS.VdasPlus {
 	/// Holds a peak's point index together with its value.
 	/// </summary>
 	internal struct PeakVal {
-		private int i;
+		private int index;
 		private double val;
 
-		public int Index { get { return i; } set { i = value; } }
+		public int Index { get { return index; } set { index = value; } }
 		public double Value { get { return val; } set { val = value; } }
 
 		public PeakVal(int index, double value) {
-			this.i = index;
+			this.index = index;
 			this.val = value;
 		}
 

@@ -168,9 +168,8 @@ namespace ELNODOR.VDAS.VdasPlus {
 
 		public void Add(ZGraphPlus.PointPairNoInvalid point) {
 			Add(point.X, point.Y);
-			double yy = point.Y;
-			if(yy < minY) minY = yy;
-			if(yy > maxY) maxY = yy;
+			if(point.Y < minY) minY = point.Y;
+			if(point.Y > maxY) maxY = point.Y;
 
 		}
 	}
