@@ -1367,15 +1367,15 @@ namespace ELNODOR.VDAS.VdasPlus
             lineItem.IsY2Axis = false;
 
             // establish vertical axis
-            int chAltId = lineItem.YAxisIndex = offscreenPane.YAxisList.IndexOf(AxisName);
+            int yAxisIndex = lineItem.YAxisIndex = offscreenPane.YAxisList.IndexOf(AxisName);
 
             // A Y axis per name is created on first use and kept hidden. Scale settings are
             // applied only to a newly created axis; later changes come from ReconfigureChart.
-            if (chAltId == -1)
+            if (yAxisIndex == -1)
             {
-                chAltId = offscreenPane.YAxisList.Add(AxisName);
+                yAxisIndex = offscreenPane.YAxisList.Add(AxisName);
 
-                ay = offscreenPane.YAxisList[chAltId];
+                ay = offscreenPane.YAxisList[yAxisIndex];
                 ay.IsVisible = false;
             }
 
@@ -1388,7 +1388,7 @@ namespace ELNODOR.VDAS.VdasPlus
                 ay.Scale.Max = vpd * 10;
             }
 
-            lineItem.YAxisIndex = chAltId;
+            lineItem.YAxisIndex = yAxisIndex;
 
 
             // Weird issue where moving cursors around reduces line width.
@@ -1687,16 +1687,16 @@ namespace ELNODOR.VDAS.VdasPlus
             TimedPointArray pointsA = null;//PL for Channel A points
             TimedPointArray pointsB = null;//PL for Channel B points
             List<TimedPointArray> listPostProcPts = new List<TimedPointArray>();
-            int valuesRequiredToScroll = 0;
+            int liveSourceCount = 0;
             int markerBottomXPos = -1;
             bool samplingStoppedClear = false;
             double yOffsetA = parameters.ChannelA.YOffset, yOffsetB = parameters.ChannelB.YOffset;
 
             // The count of live sources (enabled channels plus all post processors) sets how many
             // of the newest curves are always kept.
-            if (parameters.ChannelA.Enabled) valuesRequiredToScroll++;
-            if (parameters.ChannelB.Enabled) valuesRequiredToScroll++;
-            valuesRequiredToScroll += parameters.PostProcessors.Count;
+            if (parameters.ChannelA.Enabled) liveSourceCount++;
+            if (parameters.ChannelB.Enabled) liveSourceCount++;
+            liveSourceCount += parameters.PostProcessors.Count;
 
             int lastTrigger;
             // The trigger index is captured at the start of the frame, so the comparison later
@@ -2398,11 +2398,11 @@ namespace ELNODOR.VDAS.VdasPlus
                         if (fade < 0.05) //fade determines the remaining brightness of the trace
                         {   // This trace won't live much longer, so remove it
                             // Curves are added at the front of the list, so indices below
-                            // valuesRequiredToScroll hold the newest trace of each channel and
+                            // liveSourceCount hold the newest trace of each channel and
                             // post processor. While stopped those are kept however old they are,
                             // so the screen is not left empty.
-                            if (i >= valuesRequiredToScroll || (i < valuesRequiredToScroll && acquiringData))
-                            {   // For all curves with index < valuesRequiredToScroll, don't plot old curves if we have no data curves, and aren't acquiring
+                            if (i >= liveSourceCount || (i < liveSourceCount && acquiringData))
+                            {   // For all curves with index < liveSourceCount, don't plot old curves if we have no data curves, and aren't acquiring
                                 offscreenPane.CurveList.RemoveAt(i);
                                 scalingChanged = true;
                                 ppaItem.Release();
@@ -2411,7 +2411,7 @@ namespace ELNODOR.VDAS.VdasPlus
                         else
                         {
                             //In here, we render the newly acquired curve.
-                            if (i >= valuesRequiredToScroll || (i < valuesRequiredToScroll && acquiringData))
+                            if (i >= liveSourceCount || (i < liveSourceCount && acquiringData))
                             {   // not a post processor curve or a post processor and therefore require 2 channes active... (...?)
                                 // Update occurs if new entries are added above in this routine and the re-render happens while the render thread is idle
                                 // The point here is to captire fading
@@ -2426,16 +2426,14 @@ namespace ELNODOR.VDAS.VdasPlus
                                     (int)(fade * color.B + (1.0 - fade) * offscreenPane.Chart.Fill.Color.B));
                                 scalingChanged = true;
 
-                                LineItem li = offscreenPane.CurveList[i] as LineItem;
-
-                                li.IsPersistanceTrace = true;
-                                li.Line.IsOptimizedDraw = false;
+                                lineItem.IsPersistanceTrace = true;
+                                lineItem.Line.IsOptimizedDraw = false;
 
                                 // Might need to add in acquiring data here to the IsSmooth option to speed it up a bit...
-                                li.Line.IsSmooth = !forceLowQualityRender && (parameters.Sampling.SampleTrigger != SamplingParams.SampleEvent.Timebase ||
+                                lineItem.Line.IsSmooth = !forceLowQualityRender && (parameters.Sampling.SampleTrigger != SamplingParams.SampleEvent.Timebase ||
                                     parameters.Sampling.SampleTrigger == SamplingParams.SampleEvent.Timebase && parameters.Sampling.SampleTimebase >= SamplingParams.TimebaseValues.milliSec1);
 
-                                li.Line.IsAntiAlias = li.Line.IsSmooth;
+                                lineItem.Line.IsAntiAlias = lineItem.Line.IsSmooth;
                             }
 
                             // Continue building traces as data comes in?
@@ -2973,7 +2971,7 @@ namespace ELNODOR.VDAS.VdasPlus
 
             // When stopped with no more curves than live sources, there is nothing left to
             // animate.
-            if (offscreenPane.CurveList.Count <= valuesRequiredToScroll && acquiringData == false)
+            if (offscreenPane.CurveList.Count <= liveSourceCount && acquiringData == false)
             {   // Not really sure what this is for anymore...
                 continueUpdatingGraph = false;
             }
