@@ -263,8 +263,6 @@ namespace ELNODOR.VDAS.VdasPlus
 			//This list will be used to bracket peak areas when we are in auto mode
 
 			if ( parameters.Mode == VdasPlusParams.ScopeMode.Auto ) {
-				aboveThresholds = new List<PeakVal>();
-				belowThresholds = new List<PeakVal>();
 				aboveThresholds.Capacity = 2000;
 				belowThresholds.Capacity = 2000;
 			}
